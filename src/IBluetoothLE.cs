@@ -77,24 +77,4 @@ namespace Dallatia
             characteristics.Add(key, uuid);
         }
     }
-
-	/// <summary>
-	/// Platform BLE layer, resolved through DependencyService. Devices are addressed by a string
-	/// key; the bool results tell whether a scan or a connect could be started.
-	/// </summary>
-	public interface IBluetoothLE
-	{
-		event EventHandler SearchingStarted;
-		event EventHandler<BluetoothLEScanEventArgs> DeviceFound;
-		event EventHandler<BluetoothLEDeviceEventArgs> DeviceReady;
-		event EventHandler<BluetoothLEDeviceDataEventArgs> DeviceDataReceived;
-		event EventHandler<BluetoothLEDeviceEventArgs> DeviceDisconnected;
-
-		bool SearchForDevices();
-		void StopSearching ();
-        bool IsDeviceFound (String deviceKey);
-		bool ConnectDevice (String deviceKey);
-		bool IsDeviceConnected (String deviceKey);
-		void DisconnectDevice (String deviceKey);
-    }
 }

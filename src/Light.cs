@@ -20,9 +20,9 @@ namespace Dallatia
 			get
 			{
 				var bleDevice = new BluetoothLESimpleDevice(
-					serviceUuid: "0000fff0-0000-1000-8000-00805f9b34fb",
-					txUuid: "0000fff1-0000-1000-8000-00805f9b34fb",
-					rxUuid: "0000fff4-0000-1000-8000-00805f9b34fb");
+					serviceUUID: "0000fff0-0000-1000-8000-00805f9b34fb",
+					sendUUID: "0000fff1-0000-1000-8000-00805f9b34fb",
+					recvUUID: "0000fff4-0000-1000-8000-00805f9b34fb");
 				bleDevice.addCharacteristic("Name", "0000fff2-0000-1000-8000-00805f9b34fb");
 				bleDevice.addCharacteristic(OADImageIdentifyKey, OADImageIdentifyUUID);
 				bleDevice.addCharacteristic(OADImageBlockKey, OADImageBlockUUID);

@@ -6,6 +6,7 @@ using Android.Views;
 using Android.Widget;
 using System.Threading.Tasks;
 using Color = Xamarin.Forms.Color;
+using Rect = Android.Graphics.Rect;
 using Xamarin.Forms.Platform.Android;
 using Xamarin.Forms;
 
