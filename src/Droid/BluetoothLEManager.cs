@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using Android.Bluetooth;
 using Java.Util;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Dallatia.Droid.BluetoothLEManager))]
+
 namespace Dallatia.Droid
 {
 	/// <summary>

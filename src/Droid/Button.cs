@@ -6,6 +6,9 @@ using Android.Graphics.Drawables;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ResolutionGroupName("galvonix")]
+[assembly: ExportEffect(typeof(Dallatia.Droid.BackgroundImageEffect), "BackgroundImageEffect")]
+
 namespace Dallatia.Droid
 {
     /// <summary>
