@@ -386,7 +386,7 @@ namespace Dallatia
                     notifyPropertyChanged("Lux");
                     Duration = ratioInRange(LIGHT_DURATION_MIN, LIGHT_DURATION_MAX, recvMsg.Duration);
                     notifyPropertyChanged("Duration");
-                    notifyPropertyChanged("DurationExpRatio");
+                    notifyPropertyChanged("DurationRatio");
                     if (recvMsg.Sensitivity <= LIGHT_SENSITIVITY_LOW)
                     {
                         Sensitivity = 0;
