@@ -107,6 +107,7 @@ namespace Android.Bluetooth
         Task tail = Task.CompletedTask;
         ProfileState state = ProfileState.Disconnected;
         int attempt;
+        bool writing;
         SimulatedFixture fixture;
 
         internal BluetoothGatt(BluetoothDevice device, BluetoothGattCallback callback) { Device = device; this.callback = callback; }
@@ -204,20 +205,23 @@ namespace Android.Bluetooth
             return true;
         }
 
-        /// <summary>Sends a copy of the value set now; OnCharacteristicWrite comes before any answer.</summary>
+        /// <summary>Sends a copy of the value set now; OnCharacteristicWrite comes before any answer. As on Android,
+        /// a write is refused while the one before it has not been reported.</summary>
         public bool WriteCharacteristic(BluetoothGattCharacteristic characteristic)
         {
             var value = characteristic.GetValue();
             SimulatedFixture target;
             lock (Fixtures.Sync)
             {
-                if (state != ProfileState.Connected || value == null
+                if (state != ProfileState.Connected || value == null || writing
                     || (characteristic.Properties & (GattProperty.Write | GattProperty.WriteNoResponse)) == 0) return false;
                 target = fixture;
+                writing = true;
             }
             var data = (byte[])value.Clone();
             Post(0, () =>
             {
+                lock (Fixtures.Sync) writing = false;
                 callback.OnCharacteristicWrite(this, characteristic, GattStatus.Success);
                 lock (Fixtures.Sync)
                     if (state == ProfileState.Connected && fixture == target) target.Receive(characteristic.Uuid, data);
@@ -230,6 +234,7 @@ namespace Android.Bluetooth
         {
             if (state != ProfileState.Connected) return;
             state = ProfileState.Disconnected;
+            writing = false;
             fixture.Links.Remove(this);
             fixture = null;
             Post(0, () => callback.OnConnectionStateChange(this, GattStatus.Success, ProfileState.Disconnected));

@@ -40,6 +40,8 @@ namespace AndroidStub
         /// <summary>Version 1, image A, 64 words, model 0, uid "EEEE".</summary>
         public byte[] ImageHeader { get; set; } = { 0x02, 0x00, 0x40, 0x00, 0x45, 0x45, 0x45, 0x45 };
         public int LoseBlock { get; set; } = -1;
+        /// <summary>The fixture takes every write but answers none.</summary>
+        public bool Mute { get; set; }
         public int Flashes { get; private set; }
 
         public bool Connected { get { lock (Fixtures.Sync) return Links.Count > 0; } }
@@ -91,6 +93,7 @@ namespace AndroidStub
         /// <summary>Handles one written value; called with Fixtures.Sync held.</summary>
         internal void Receive(UUID uuid, byte[] data)
         {
+            if (Mute) return;
             if (uuid.Equals(CommandUuid) && data.Length == 16) OnCommand(Aes(data, false));
             else if (uuid.Equals(NameUuid) && data.Length == 20) OnName(data);
             else if (uuid.Equals(IdentifyUuid)) OnIdentify(data);
@@ -137,7 +140,8 @@ namespace AndroidStub
 
         void OnIdentify(byte[] data)
         {
-            if (data.Length == 1) Notify(IdentifyUuid, ImageHeader.ToArray());
+            // A 1-byte query names an image slot (0 = A, 1 = B); only the slot the fixture runs answers.
+            if (data.Length == 1) { if (data[0] == (ImageHeader[0] & 1)) Notify(IdentifyUuid, ImageHeader.ToArray()); }
             else if (data.Length == 8)
             {
                 incomingHeader = data;

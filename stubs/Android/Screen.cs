@@ -199,6 +199,9 @@ namespace AndroidStub
             var arg = words.Length > 1 ? words[1].Trim() : null;
             Dialog top;
             lock (dialogs) top = dialogs.LastOrDefault();
+            // A dialog is modal, as on Android: the page under it takes no action until it is answered.
+            if (top != null && words[0] != "ok" && words[0] != "cancel")
+                words[0] = "dialog";
             switch (words[0])
             {
                 case "tap":
@@ -235,6 +238,9 @@ namespace AndroidStub
                         Show("no dialog to cancel");
                     else
                         top.Answer(false, null);
+                    break;
+                case "dialog":
+                    Show("answer the dialog first: " + top);
                     break;
                 default:
                     Show("unknown action: " + action);

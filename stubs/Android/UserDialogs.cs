@@ -61,7 +61,7 @@ namespace Acr.UserDialogs
             public Task<PromptResult> PromptAsync(PromptConfig config, CancellationToken? cancelToken = null)
             {
                 var result = new TaskCompletionSource<PromptResult>();
-                var dialog = new AndroidStub.Dialog("prompt", config.Title, config.Message + " (" + config.Placeholder + ")",
+                var dialog = new AndroidStub.Dialog("prompt", config.Title, (config.Message == null ? "" : config.Message + " ") + "(" + config.Placeholder + ")",
                     config.OkText, config.CancelText, (ok, text) => result.TrySetResult(new PromptResult(ok, text ?? "")));
                 AndroidStub.Screen.Open(dialog);
                 cancelToken?.Register(() =>
