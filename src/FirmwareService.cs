@@ -44,7 +44,7 @@ namespace Dallatia
 
         public async Task<FirmwareVersion> GetLatestVersion()
         {
-            var url = "https://firmware-server.example/v1/firmware_builds/latest";
+            var url = (Environment.GetEnvironmentVariable("DALLATIA_FIRMWARE_SERVER") ?? "https://firmware-server.example") + "/v1/firmware_builds/latest";
            Uri uri = new Uri(url);
 
             try
