@@ -53,7 +53,8 @@ namespace Android.Bluetooth
         /// <summary>Reports each fixture in range once, shortly after the call, unless the scan is stopped first.</summary>
         public bool StartLeScan(UUID[] serviceUuids, ILeScanCallback callback)
         {
-            var found = Fixtures.InRange().Where(f => serviceUuids == null || serviceUuids.Length == 0
+            // A fixture takes one connection and stops advertising while it has it.
+            var found = Fixtures.InRange().Where(f => !f.Connected).Where(f => serviceUuids == null || serviceUuids.Length == 0
                 || serviceUuids.Contains(SimulatedFixture.Uuid16(f.ServiceUuid16))).ToList();
             var scan = new object();
             lock (scans) scans[callback] = scan;
@@ -64,6 +65,7 @@ namespace Android.Bluetooth
                 {
                     lock (scans)
                         if (!scans.TryGetValue(callback, out var current) || current != scan) return;
+                    if (fixture.Connected) continue;
                     callback.OnLeScan(BluetoothDevice.For(fixture.Address), -60, fixture.ScanRecord());
                 }
             });
@@ -191,7 +193,7 @@ namespace Android.Bluetooth
         {
             lock (Fixtures.Sync)
                 if (state != ProfileState.Connected || (characteristic.Properties & GattProperty.Read) == 0) return false;
-            Post(0, () =>
+            Post(ConnectionInterval, () =>
             {
                 byte[] value;
                 lock (Fixtures.Sync)
@@ -219,7 +221,7 @@ namespace Android.Bluetooth
                 writing = true;
             }
             var data = (byte[])value.Clone();
-            Post(0, () =>
+            Post(ConnectionInterval, () =>
             {
                 lock (Fixtures.Sync) writing = false;
                 callback.OnCharacteristicWrite(this, characteristic, GattStatus.Success);
@@ -245,7 +247,7 @@ namespace Android.Bluetooth
         {
             var characteristic = services.Select(s => s.GetCharacteristic(uuid)).FirstOrDefault(c => c != null);
             if (characteristic == null || !notifying.Contains(uuid)) return;
-            Post(0, () =>
+            Post(ConnectionInterval, () =>
             {
                 lock (Fixtures.Sync)
                     if (state != ProfileState.Connected) return;
@@ -253,6 +255,9 @@ namespace Android.Bluetooth
                 callback.OnCharacteristicChanged(this, characteristic);
             });
         }
+
+        /// <summary>Each read, write and notification takes one connection event.</summary>
+        const int ConnectionInterval = 30;
 
         void Post(int delayMs, Action step)
         {

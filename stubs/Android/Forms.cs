@@ -20,6 +20,7 @@ namespace Xamarin.Forms
     public static class Forms
     {
         static bool initialized;
+        static readonly object alertSubscriber = new object();
 
         public static Context Context { get; private set; }
 
@@ -32,9 +33,14 @@ namespace Xamarin.Forms
             Device.PlatformServices = new AndroidStub.PlatformServices();
             DependencyService.Register<ISystemResourcesProvider, AndroidStub.SystemResourcesProvider>();
             Registrar.RegisterAll(new Type[0]);
-            MessagingCenter.Subscribe<Page, AlertArguments>(Context, Page.AlertSignalName,
-                (page, alert) => AndroidStub.Screen.Open(new AndroidStub.Dialog("alert", alert.Title, alert.Message,
-                    alert.Accept, alert.Cancel, (ok, text) => alert.SetResult(ok && alert.Accept != null))));
+            MessagingCenter.Subscribe<Page, AlertArguments>(alertSubscriber, Page.AlertSignalName,
+                (page, alert) =>
+                {
+                    // As on Android, only a page of the running activity shows its alert.
+                    if (AndroidStub.Screen.Pages?.Holds(page) == true)
+                        AndroidStub.Screen.Open(new AndroidStub.Dialog("alert", alert.Title, alert.Message,
+                            alert.Accept, alert.Cancel, (ok, text) => alert.SetResult(ok && alert.Accept != null)));
+                });
         }
     }
 }
@@ -93,6 +99,8 @@ namespace AndroidStub
         }
 
         public Page Top { get { lock (modals) return modals.Count > 0 ? modals[modals.Count - 1] : root; } }
+
+        public bool Holds(Page page) { lock (modals) return page == root || modals.Contains(page); }
 
         public IReadOnlyList<Page> ModalStack { get { lock (modals) return modals.ToArray(); } }
 
