@@ -15,8 +15,6 @@ namespace Android.App
 
     public class Activity : Content.Context
     {
-        public bool IsFinishing { get; private set; }
-
         /// <summary>Called by the launcher as Android does when the activity is created.</summary>
         public void Create() { OnCreate(null); }
 
@@ -26,7 +24,6 @@ namespace Android.App
 
         public virtual void Finish()
         {
-            IsFinishing = true;
             AndroidStub.Screen.Close();
         }
     }
