@@ -241,13 +241,6 @@ namespace Dallatia.Tests
         static void Kept(int id) =>
             Until(() => AppSettings.Load()?.CurrentFirmwareVersion?.id == id, "settings.dat never kept build " + id);
 
-        static void Until(Func<bool> condition, string failure, double seconds = 5)
-        {
-            for (var watch = Stopwatch.StartNew(); !condition(); Thread.Sleep(50))
-                if (watch.Elapsed.TotalSeconds > seconds)
-                    Assert.Fail(failure);
-        }
-
         static string FindFiles()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);

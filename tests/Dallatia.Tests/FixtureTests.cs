@@ -28,17 +28,6 @@ namespace Dallatia.Tests
         /// <summary>Waits for the list to show the fixture without "offline".</summary>
         static void Online(string name) => WaitFor("[" + name + "]" + NL);
 
-        static void Until(Func<bool> condition, string what, double seconds = 5)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.Elapsed.TotalSeconds > seconds)
-                    Assert.Fail(what + " never happened:\n" + Shown);
-                Thread.Sleep(20);
-            }
-        }
-
         /// <summary>Waits for the text the app shows only when its own timer of that many seconds runs out.</summary>
         static string After(double seconds, string text)
         {

@@ -77,28 +77,24 @@ namespace Dallatia.Tests
             Do(actions);
         }
 
+        /// <summary>Waits until the condition holds; fails with what was awaited and the screen.</summary>
+        public static void Until(Func<bool> condition, string what, double seconds = 5)
+        {
+            for (var watch = Stopwatch.StartNew(); !condition(); Thread.Sleep(20))
+                if (watch.Elapsed.TotalSeconds > seconds)
+                    Assert.Fail("waited in vain: " + what + "\n" + Shown);
+        }
+
         public static string WaitFor(string text, double seconds = 5)
         {
-            var watch = Stopwatch.StartNew();
-            string screen;
-            while (!(screen = Shown).Contains(text))
-            {
-                if (watch.Elapsed.TotalSeconds > seconds)
-                    Assert.Fail("screen never showed \"" + text + "\":\n" + screen);
-                Thread.Sleep(50);
-            }
+            string screen = null;
+            Until(() => (screen = Shown).Contains(text), "the screen to show \"" + text + "\"", seconds);
             return screen;
         }
 
         public static void WaitGone(string text, double seconds = 5)
         {
-            var watch = Stopwatch.StartNew();
-            while (Shown.Contains(text))
-            {
-                if (watch.Elapsed.TotalSeconds > seconds)
-                    Assert.Fail("screen still shows \"" + text + "\":\n" + Shown);
-                Thread.Sleep(50);
-            }
+            Until(() => !Shown.Contains(text), "the screen to drop \"" + text + "\"", seconds);
         }
 
         /// <summary>Agrees to the licence and finds the fixtures in range with Refresh.</summary>
