@@ -629,8 +629,8 @@ namespace Dallatia
                 if (answer)
                 {
                     App.Reset();
-                    // Every modal page is closed so the app returns to this list after reset.
-                    while (Navigation.ModalStack.Count > 0)
+                    // The modal pages above this list are closed so the app returns to it after reset.
+                    while (Navigation.ModalStack.Count > 0 && Navigation.ModalStack[Navigation.ModalStack.Count - 1] != this)
                     {
                         await Navigation.PopModalAsync();
                     }

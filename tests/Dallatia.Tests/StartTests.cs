@@ -48,8 +48,7 @@ namespace Dallatia.Tests
         public void HelpMenuShowsAboutAndResetClearsAllLights()
         {
             OpenList(new AndroidStub.SimulatedFixture("00:00:00:00:03:01", "Porch albt", "1234"));
-            Restart();
-            When("[Porch]", "tap Help");
+            Do("tap Help"); // on the first start the list sits over the licence page
             Assert.Contains("Version 1.5", WaitFor("=== MenuPage: Help Menu"));
             Do("tap About");
             Assert.Contains("Sets up, controls and updates", WaitFor("=== TextPage: About"));
