@@ -1,7 +1,8 @@
 // Stand-in for the Bluetooth LE outdoor light fixtures themselves (the peripherals the app talks to).
 // Fixtures come from the file named by DALLATIA_FIXTURES (one a line: address, advertised name,
-// password; read again at each scan and connect) and from tests through Fixtures.Add. Each fixture
-// answers from the frames it receives and its own state.
+// password, then the state the fixture keeps; read again at each scan and connect) and from tests
+// through Fixtures.Add. Each fixture answers from the frames it receives and its own state; a file
+// fixture writes what the app changes on it back to its line, as a real fixture keeps it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -94,10 +95,33 @@ namespace AndroidStub
         internal void Receive(UUID uuid, byte[] data)
         {
             if (Mute) return;
+            var kept = Line();
+            Handle(uuid, data);
+            if (Line() != kept) Fixtures.Save(this);
+        }
+
+        void Handle(UUID uuid, byte[] data)
+        {
             if (uuid.Equals(CommandUuid) && data.Length == 16) OnCommand(Aes(data, false));
             else if (uuid.Equals(NameUuid) && data.Length == 20) OnName(data);
             else if (uuid.Equals(IdentifyUuid)) OnIdentify(data);
             else if (uuid.Equals(BlockUuid) && data.Length == 18) OnBlock(data);
+        }
+
+        /// <summary>The fixture's line in the fixtures file: address, name, password, then its state as key=value fields.</summary>
+        internal string Line() => $"{Address} {Name} {Password} mode={Mode:X2} lux={Lux} duration={Duration} sensitivity={Sensitivity} image={Convert.ToHexString(ImageHeader)}";
+
+        /// <summary>Takes back one key=value field of its line.</summary>
+        internal void Restore(string key, string value)
+        {
+            switch (key)
+            {
+                case "mode": Mode = Convert.ToByte(value, 16); break;
+                case "lux": Lux = byte.Parse(value); break;
+                case "duration": Duration = byte.Parse(value); break;
+                case "sensitivity": Sensitivity = byte.Parse(value); break;
+                case "image": ImageHeader = Convert.FromHexString(value); break;
+            }
         }
 
         void OnCommand(byte[] frame)
@@ -260,7 +284,20 @@ namespace AndroidStub
 
         internal static bool IsInRange(SimulatedFixture fixture) => InRange().Contains(fixture);
 
-        /// <summary>Line format: address, advertised name (may hold spaces), password as the last field; '#' starts a comment line.</summary>
+        /// <summary>Writes a file fixture's line again with its state; a fixture a test added is written nowhere.</summary>
+        internal static void Save(SimulatedFixture fixture)
+        {
+            var path = Environment.GetEnvironmentVariable("DALLATIA_FIXTURES");
+            if (added.Contains(fixture.Address) || !listed.Contains(fixture.Address) || string.IsNullOrEmpty(path)) return;
+            File.WriteAllLines(path, File.ReadAllLines(path).Select(line =>
+                string.Equals(Fields(line).FirstOrDefault(), fixture.Address, StringComparison.OrdinalIgnoreCase) ? fixture.Line() : line));
+        }
+
+        static string[] Fields(string line) => line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+
+        /// <summary>Line format: address, advertised name (may hold spaces), password as the last field before the
+        /// optional key=value fields of the fixture's state (mode, lux, duration, sensitivity, image); '#' starts a
+        /// comment line.</summary>
         static void ReadFile()
         {
             var path = Environment.GetEnvironmentVariable("DALLATIA_FIXTURES");
@@ -276,10 +313,16 @@ namespace AndroidStub
             listed.Clear();
             foreach (var line in lines.Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
             {
-                var fields = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                if (fields.Length < 3) continue;
+                var fields = Fields(line);
+                int n = fields.Length;
+                while (n > 0 && fields[n - 1].Contains('=')) n--;
+                if (n < 3) continue;
                 if (!all.ContainsKey(fields[0]))
-                    all[fields[0]] = new SimulatedFixture(fields[0], string.Join(" ", fields.Skip(1).Take(fields.Length - 2)), fields[fields.Length - 1]);
+                {
+                    var fixture = all[fields[0]] = new SimulatedFixture(fields[0], string.Join(" ", fields.Skip(1).Take(n - 2)), fields[n - 1]);
+                    foreach (var field in fields.Skip(n).Select(f => f.Split('=', 2)))
+                        fixture.Restore(field[0], field[1]);
+                }
                 listed.Add(fields[0]);
             }
             foreach (var fixture in all.Values.Where(f => !added.Contains(f.Address) && !listed.Contains(f.Address)))
