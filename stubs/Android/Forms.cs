@@ -1,11 +1,14 @@
-// Stand-in for Xamarin.Forms.Platform.Android: Forms.Init, FormsApplicationActivity, PlatformEffect and
-// FileImageSourceHandler. Pages are shown on the text screen (Screen.cs) instead of Android's views, and every
-// main-thread call runs on the screen's one main thread.
+// Stand-in for Xamarin.Forms.Platform.Android: Forms.Init, FormsApplicationActivity, ExportRenderer and
+// ViewRenderer, PlatformEffect and FileImageSourceHandler. Pages are shown on the text screen (Screen.cs) instead
+// of Android's views; each view of a shown page gets its renderer or a stand-in native view with its effects
+// attached (Platform), and every main-thread call runs on the screen's one main thread.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -32,7 +35,7 @@ namespace Xamarin.Forms
             initialized = true;
             Device.PlatformServices = new AndroidStub.PlatformServices();
             DependencyService.Register<ISystemResourcesProvider, AndroidStub.SystemResourcesProvider>();
-            Registrar.RegisterAll(new Type[0]);
+            Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
             MessagingCenter.Subscribe<Page, AlertArguments>(alertSubscriber, Page.AlertSignalName,
                 (page, alert) =>
                 {
@@ -45,8 +48,68 @@ namespace Xamarin.Forms
     }
 }
 
+namespace Xamarin.Forms
+{
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class ExportRendererAttribute : HandlerAttribute
+    {
+        public ExportRendererAttribute(Type handler, Type target) : base(handler, target) { }
+    }
+}
+
 namespace Xamarin.Forms.Platform.Android
 {
+    public class ElementChangedEventArgs<TElement> : EventArgs where TElement : Element
+    {
+        public ElementChangedEventArgs(TElement oldElement, TElement newElement) { OldElement = oldElement; NewElement = newElement; }
+        public TElement OldElement { get; }
+        public TElement NewElement { get; }
+    }
+
+    public interface IVisualElementRenderer : IRegisterable
+    {
+        /// <summary>The renderer's own view, which holds its native control.</summary>
+        global::Android.Views.View View { get; }
+
+        void SetElement(VisualElement element);
+    }
+
+    /// <summary>A view's renderer: a ViewGroup holding the native control, told of the view's property changes.</summary>
+    public abstract class ViewRenderer<TView, TNativeView> : global::Android.Views.ViewGroup, IVisualElementRenderer
+        where TView : View where TNativeView : global::Android.Views.View
+    {
+        protected ViewRenderer(Context context) : base(context) { }
+
+        public TView Element { get; private set; }
+        public TNativeView Control { get; private set; }
+        public global::Android.Views.View View => this;
+
+        public void SetElement(VisualElement element)
+        {
+            var oldElement = Element;
+            Element = (TView)element;
+            Element.PropertyChanged += OnElementPropertyChanged;
+            OnElementChanged(new ElementChangedEventArgs<TView>(oldElement, Element));
+        }
+
+        protected virtual void OnElementChanged(ElementChangedEventArgs<TView> e) { }
+
+        protected virtual void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e) { }
+
+        protected void SetNativeControl(TNativeView control)
+        {
+            Control = control;
+            AddView(control);
+        }
+    }
+
+    public static class ColorExtensions
+    {
+        public static global::Android.Graphics.Color ToAndroid(this Color color)
+        {
+            return new global::Android.Graphics.Color((byte)(255 * color.R), (byte)(255 * color.G), (byte)(255 * color.B), (byte)(255 * color.A));
+        }
+    }
 
     public class FormsApplicationActivity : Activity
     {
@@ -109,6 +172,7 @@ namespace AndroidStub
         static void Show(Page page)
         {
             page.IsPlatformEnabled = true;
+            Platform.Show(page);
             page.SendAppearing();
         }
 
@@ -155,6 +219,69 @@ namespace AndroidStub
         public Task PushAsync(Page page) { throw new NotSupportedException(); }
         public Task PushAsync(Page page, bool animated) { throw new NotSupportedException(); }
         public void RemovePage(Page page) { throw new NotSupportedException(); }
+    }
+
+    /// <summary>What Forms' Android platform does for each view of a shown page: it gives the view its exported
+    /// renderer, or else a stand-in native view, and attaches the view's effects to that native view through
+    /// Element.EffectControlProvider; views added to the page later get theirs when they appear.</summary>
+    public static class Platform
+    {
+        static readonly ConditionalWeakTable<Element, Android.Views.View> natives = new ConditionalWeakTable<Element, Android.Views.View>();
+
+        /// <summary>The native view the user sees and touches: the renderer's control, or the stand-in view.</summary>
+        public static Android.Views.View NativeOf(Element view) { return natives.TryGetValue(view, out var native) ? native : null; }
+
+        internal static void Show(Page page)
+        {
+            if (natives.TryGetValue(page, out _))
+                return;
+            natives.Add(page, null);
+            page.DescendantAdded += (sender, e) => Attach(e.Element);
+            foreach (var element in page.Descendants())
+                Attach(element);
+        }
+
+        static void Attach(Element element)
+        {
+            if (!(element is View view) || natives.TryGetValue(view, out _))
+                return;
+            var context = Forms.Context;
+            var handler = Registrar.Registered.GetHandlerType(view.GetType());
+            Android.Views.ViewGroup container = null;
+            Android.Views.View native;
+            if (handler != null)
+            {
+                var renderer = (Xamarin.Forms.Platform.Android.IVisualElementRenderer)Activator.CreateInstance(handler, context);
+                renderer.SetElement(view);
+                container = (Android.Views.ViewGroup)renderer.View;
+                native = container.GetChildAt(0);
+            }
+            else
+                native = view is Button ? new Android.Widget.Button(context) : new Android.Views.View(context);
+            natives.Add(view, native);
+            view.EffectControlProvider = new EffectControlProvider(container, native);
+        }
+
+        class EffectControlProvider : IEffectControlProvider
+        {
+            readonly Android.Views.ViewGroup container;
+            readonly Android.Views.View control;
+
+            public EffectControlProvider(Android.Views.ViewGroup container, Android.Views.View control)
+            {
+                this.container = container;
+                this.control = control;
+            }
+
+            public void RegisterEffect(Effect effect)
+            {
+                if (effect is PlatformEffect<Android.Views.ViewGroup, Android.Views.View> platformEffect)
+                {
+                    platformEffect.SetContainer(container);
+                    platformEffect.SetControl(control);
+                }
+            }
+        }
     }
 
     public class SystemResourcesProvider : ISystemResourcesProvider

@@ -100,6 +100,8 @@ namespace Android.Views
         public View(Content.Context context) { Context = context; }
         public Content.Context Context { get; }
         public Content.Res.Resources Resources => Context.Resources;
+        public ViewGroup Parent { get; internal set; }
+        public bool Selected { get; set; }
         public Graphics.Drawables.Drawable Background { get; private set; }
         public int PaddingLeft { get; private set; }
         public int PaddingTop { get; private set; }
@@ -113,6 +115,15 @@ namespace Android.Views
             PaddingLeft = left; PaddingTop = top; PaddingRight = right; PaddingBottom = bottom;
         }
 
+        public event EventHandler Click;
+
+        /// <summary>A tap on the view, as the screen's actions do it.</summary>
+        public virtual bool PerformClick()
+        {
+            Click?.Invoke(this, EventArgs.Empty);
+            return Click != null;
+        }
+
         public static class MeasureSpec
         {
             public static MeasureSpecMode GetMode(int measureSpec) { return (MeasureSpecMode)(measureSpec & unchecked((int)0xC0000000)); }
@@ -122,18 +133,140 @@ namespace Android.Views
 
     public class ViewGroup : View
     {
+        readonly List<View> children = new List<View>();
+
         public ViewGroup(Content.Context context) : base(context) { }
+
+        public int ChildCount => children.Count;
+
+        public void AddView(View child)
+        {
+            children.Add(child);
+            child.Parent = this;
+        }
+
+        public View GetChildAt(int index) { return index >= 0 && index < children.Count ? children[index] : null; }
     }
 }
 
 namespace Android.Widget
 {
-    public class Button : Views.View
+    public class TextView : Views.View
+    {
+        Graphics.Drawables.Drawable[] compoundDrawables = new Graphics.Drawables.Drawable[4];
+
+        public TextView(Content.Context context) : base(context) { }
+        public string Text { get; set; }
+        public float TextSize { get; set; }
+        public bool SingleLine { get; private set; }
+        public Graphics.Drawables.Drawable[] GetCompoundDrawables() { return (Graphics.Drawables.Drawable[])compoundDrawables.Clone(); }
+        public void SetSingleLine(bool singleLine) { SingleLine = singleLine; }
+        public void SetTextColor(Graphics.Color color) { }
+
+        public void SetCompoundDrawablesWithIntrinsicBounds(Graphics.Drawables.Drawable left, Graphics.Drawables.Drawable top,
+            Graphics.Drawables.Drawable right, Graphics.Drawables.Drawable bottom)
+        {
+            compoundDrawables = new[] { left, top, right, bottom };
+        }
+    }
+
+    public class Button : TextView
     {
         public Button(Content.Context context) : base(context) { }
-        public bool SingleLine { get; private set; }
-        public Graphics.Drawables.Drawable[] GetCompoundDrawables() { return new Graphics.Drawables.Drawable[4]; }
-        public void SetSingleLine(bool singleLine) { SingleLine = singleLine; }
+    }
+
+    public class CompoundButton : Button
+    {
+        bool isChecked;
+
+        public CompoundButton(Content.Context context) : base(context) { }
+
+        /// <summary>Checking a button in a RadioGroup unchecks the group's other buttons.</summary>
+        public bool Checked
+        {
+            get { return isChecked; }
+            set
+            {
+                isChecked = value;
+                if (value)
+                    (Parent as RadioGroup)?.Uncheck(this);
+            }
+        }
+    }
+
+    public class RadioButton : CompoundButton
+    {
+        public RadioButton(Content.Context context) : base(context) { }
+
+        /// <summary>A tap checks the button, never unchecks it, then tells the click listeners.</summary>
+        public override bool PerformClick()
+        {
+            Checked = true;
+            return base.PerformClick();
+        }
+    }
+
+    public enum Orientation { Horizontal, Vertical }
+
+    public class LinearLayout : Views.ViewGroup
+    {
+        public LinearLayout(Content.Context context) : base(context) { }
+        public Orientation Orientation { get; set; }
+    }
+
+    public class RadioGroup : LinearLayout
+    {
+        public RadioGroup(Content.Context context) : base(context) { }
+
+        internal void Uncheck(CompoundButton checkedButton)
+        {
+            for (int i = 0; i < ChildCount; i++)
+                if (GetChildAt(i) is CompoundButton button && button != checkedButton)
+                    button.Checked = false;
+        }
+    }
+
+    public class SeekBar : Views.View
+    {
+        int progress;
+
+        public SeekBar(Content.Context context) : base(context) { }
+
+        public int Max { get; set; } = 100;
+        public int Progress { get { return progress; } set { SetProgress(value, false); } }
+        public Graphics.Drawables.Drawable Thumb { get; private set; }
+
+        public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
+        public event EventHandler<StartTrackingTouchEventArgs> StartTrackingTouch;
+        public event EventHandler<StopTrackingTouchEventArgs> StopTrackingTouch;
+
+        public void SetThumb(Graphics.Drawables.Drawable thumb) { Thumb = thumb; }
+
+        /// <summary>The user's finger on the bar, as the screen's slide moves it: down, moved to a progress, up.</summary>
+        public void TouchDown() { StartTrackingTouch?.Invoke(this, new StartTrackingTouchEventArgs()); }
+        public void TouchMove(int value) { SetProgress(value, true); }
+        public void TouchUp() { StopTrackingTouch?.Invoke(this, new StopTrackingTouchEventArgs()); }
+
+        /// <summary>As on Android, only a change of progress is reported, from the user or not.</summary>
+        void SetProgress(int value, bool fromUser)
+        {
+            value = Math.Clamp(value, 0, Max);
+            if (value == progress)
+                return;
+            progress = value;
+            ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(value, fromUser));
+        }
+
+        public class ProgressChangedEventArgs : EventArgs
+        {
+            public ProgressChangedEventArgs(int progress, bool fromUser) { Progress = progress; FromUser = fromUser; }
+            public int Progress { get; }
+            public bool FromUser { get; }
+        }
+
+        public class StartTrackingTouchEventArgs : EventArgs { }
+
+        public class StopTrackingTouchEventArgs : EventArgs { }
     }
 }
 
@@ -146,6 +279,11 @@ namespace Android.Graphics
         public int Width { get; }
         public int Height { get; }
         public static Bitmap CreateBitmap(int width, int height, Config config) { return new Bitmap(width, height); }
+    }
+
+    public struct Color
+    {
+        public Color(byte r, byte g, byte b, byte a) { }
     }
 
     public class Rect

@@ -209,20 +209,21 @@ namespace AndroidStub
                     break;
                 case "slide":
                 case "pick":
+                    // Through the view's native control, as a finger would.
                     var split = arg.LastIndexOf(' ');
-                    var view = Find(arg.Substring(0, split)).FirstOrDefault();
+                    var native = Find(arg.Substring(0, split)).Select(Platform.NativeOf).FirstOrDefault();
                     var value = arg.Substring(split + 1);
-                    if (view == null)
-                        Show("nothing named " + arg.Substring(0, split));
-                    else if (words[0] == "slide")
+                    if (words[0] == "slide" && native is Android.Widget.SeekBar bar)
                     {
-                        // As a finger would: tracking on, the new position, tracking off.
-                        Set(view, "Tracking", true);
-                        Set(view, "Position", float.Parse(value, CultureInfo.InvariantCulture));
-                        Set(view, "Tracking", false);
+                        // Down, moved, up: each on its own turn of the main thread, so the screen shows the slide.
+                        bar.TouchDown();
+                        MainThread.Post(() => bar.TouchMove((int)Math.Round(float.Parse(value, CultureInfo.InvariantCulture) * bar.Max)));
+                        MainThread.Post(bar.TouchUp);
                     }
+                    else if (words[0] == "pick" && (native as Android.Widget.RadioGroup)?.GetChildAt(int.Parse(value)) is Android.Views.View segment)
+                        segment.PerformClick();
                     else
-                        Set(view, "SelectedIndex", int.Parse(value));
+                        Show("nothing to " + words[0] + " named " + arg.Substring(0, split));
                     break;
                 case "back":
                     ((Android.App.Activity)Forms.Context).OnBackPressed();
@@ -246,11 +247,6 @@ namespace AndroidStub
                     Show("unknown action: " + action);
                     break;
             }
-        }
-
-        static void Set(View view, string property, object value)
-        {
-            view.GetType().GetProperty(property).SetValue(view, value);
         }
 
         static void Tap(string name)

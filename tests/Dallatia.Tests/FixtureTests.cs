@@ -37,15 +37,30 @@ namespace Dallatia.Tests
             return screen;
         }
 
-        /// <summary>A finger on the slider: down and moved to the position, or lifted.</summary>
-        static void Finger(string slider, bool down, float position = 0) => MainThread.Run(() =>
+        /// <summary>The native view the platform gave a view of the page on top: its renderer's control.</summary>
+        static T Native<T>(string name) where T : Android.Views.View =>
+            MainThread.Run(() => (T)Platform.NativeOf(((Page)Screen.Pages.Top).FindByName<View>(name))).Result;
+
+        static bool Checked(string segments, int index) =>
+            ((Android.Widget.CompoundButton)Native<Android.Widget.RadioGroup>(segments).GetChildAt(index)).Checked;
+
+        /// <summary>A finger on the slider's native bar, as the screen's slide does it: down and moved to the
+        /// position, or lifted.</summary>
+        static void Finger(string slider, bool down, float position = 0)
         {
-            var view = ((Page)Screen.Pages.Top).FindByName<MySlider>(slider);
-            view.Tracking = down;
-            if (down)
-                view.Position = position;
-            return 0;
-        }).Wait();
+            var bar = Native<Android.Widget.SeekBar>(slider);
+            MainThread.Run(() =>
+            {
+                if (!down)
+                    bar.TouchUp();
+                else
+                {
+                    bar.TouchDown();
+                    bar.TouchMove((int)(position * bar.Max));
+                }
+                return 0;
+            }).Wait();
+        }
 
         static void Slide(string slider, float position, string label, Func<byte> held, byte expected)
         {
@@ -213,13 +228,18 @@ namespace Dallatia.Tests
             WaitFor("=== DetailPage: Lantern ===");
             Assert.Equal("Lantern albt", lamp.Name);
 
-            lamp.Mode = 0xA6; // changed at the fixture: its next status shows them on the page
+            lamp.Mode = 0xA6; // changed at the fixture: its next status shows them on the page and its native controls
             lamp.Sensitivity = 95;
+            lamp.Lux = 40;
             Do("tap Settings", "tap Set Password");
             When("Input a new password", "ok 2468");
             When("Input the password again", "ok 2468");
             var page = WaitFor("sensitivities: LOW | MID | *HIGH*");
             Assert.Contains("*Night*", page);
+            Assert.Contains("luxSlider: 0.80", page);
+            Assert.Equal(80, Native<Android.Widget.SeekBar>("luxSlider").Progress);
+            Assert.True(Checked("overrides", 3) && Checked("sensitivities", 2));
+            Assert.False(Checked("overrides", 0) || Checked("sensitivities", 1));
             Assert.Equal("2468", lamp.Password);
             WaitGone("(busy)");
 
