@@ -8,6 +8,7 @@ using Xamarin.Forms.Platform.Android;
 
 [assembly: ResolutionGroupName("galvonix")]
 [assembly: ExportEffect(typeof(Dallatia.Droid.BackgroundImageEffect), "BackgroundImageEffect")]
+[assembly: ExportEffect(typeof(Dallatia.Droid.ButtonCheckEffect), "ButtonCheckEffect")]
 
 namespace Dallatia.Droid
 {
@@ -173,6 +174,38 @@ namespace Dallatia.Droid
             {
                 Console.WriteLine("exception when set offset: " + e.Message);
             }
+        }
+    }
+
+    /// <summary>
+    /// Shows CheckEffect.Checked as the native button's Selected state, when attached and whenever Checked
+    /// changes.
+    /// </summary>
+    public class ButtonCheckEffect : PlatformEffect
+    {
+        protected override void OnAttached()
+        {
+            updateChecked();
+        }
+
+        protected override void OnDetached()
+        {
+            Console.WriteLine("button check effect control detached.");
+        }
+
+        protected override void OnElementPropertyChanged(PropertyChangedEventArgs args)
+        {
+            base.OnElementPropertyChanged(args);
+
+            if (args.PropertyName == CheckEffect.CheckedProperty.PropertyName)
+            {
+                updateChecked();
+            }
+        }
+
+        private void updateChecked()
+        {
+            Control.Selected = CheckEffect.GetChecked(Element);
         }
     }
 }

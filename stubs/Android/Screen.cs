@@ -328,7 +328,8 @@ namespace AndroidStub
                     return label.Text ?? "";
                 case Button button:
                     var image = (button.ImageSource as FileImageSource)?.File;
-                    return "[" + button.Text + (image == null ? "" : " " + image) + (button.IsEnabled ? "" : " (disabled)") + "]";
+                    return "[" + button.Text + (image == null ? "" : " " + image) + (Platform.NativeOf(button)?.Selected == true ? " *" : "")
+                        + (button.IsEnabled ? "" : " (disabled)") + "]";
                 case ActivityIndicator busy:
                     return busy.IsRunning ? "(busy)" : "";
                 case ProgressBar progress:

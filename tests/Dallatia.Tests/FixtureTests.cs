@@ -198,11 +198,15 @@ namespace Dallatia.Tests
             var yard = Fixture("41", "Yard albt", "1234");
             OpenList(yard);
             SetUp("Yard", "1234");
-            foreach (var (action, mode) in new (string, byte)[] { ("tap On", 0xA1), ("tap Off", 0xA2), ("tap Test", 0xA8),
-                ("tap Auto", 0xA3), ("pick overrides 1", 0xA4), ("pick overrides 2", 0xA5), ("pick overrides 3", 0xA6) })
+            Assert.Contains("[On] [Off] [Test] [Auto *]", Shown); // the fixture's own mode
+            foreach (var (action, mode, shown) in new (string, byte, string)[] { ("tap On", 0xA1, "[On *] [Off] [Test] [Auto]"),
+                ("tap Off", 0xA2, "[On] [Off *] [Test] [Auto]"), ("tap Test", 0xA8, "[On] [Off] [Test *] [Auto]"),
+                ("tap Auto", 0xA3, "[On] [Off] [Test] [Auto *]"), ("pick overrides 1", 0xA4, "[On] [Off] [Test] [Auto]"),
+                ("pick overrides 2", 0xA5, "[On] [Off] [Test] [Auto]"), ("pick overrides 3", 0xA6, "[On] [Off] [Test] [Auto]") })
             {
                 Do(action);
                 Until(() => yard.Mode == mode, action);
+                WaitFor(shown);
             }
             foreach (var (index, value) in new (int, byte)[] { (0, 25), (2, 95), (1, 55) })
             {
