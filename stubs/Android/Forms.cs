@@ -46,10 +46,7 @@ namespace Xamarin.Forms
                 });
         }
     }
-}
 
-namespace Xamarin.Forms
-{
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class ExportRendererAttribute : HandlerAttribute
     {

@@ -51,13 +51,13 @@ namespace Dallatia.Tests
             var bar = Native<Android.Widget.SeekBar>(slider);
             MainThread.Run(() =>
             {
-                if (!down)
-                    bar.TouchUp();
-                else
+                if (down)
                 {
                     bar.TouchDown();
                     bar.TouchMove((int)(position * bar.Max));
                 }
+                else
+                    bar.TouchUp();
                 return 0;
             }).Wait();
         }
