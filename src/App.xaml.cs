@@ -29,11 +29,14 @@ namespace Dallatia
             // 设置蓝牙设备类型
             DependencyService.Get<IBluetoothLE>().DeviceClass = Light.BLESimpleDevice;
 
-            // 发送数据接口
-            Light.SendData += (object sender, SendDataEventArgs e) =>
+            // 发送数据接口: the event is static, so only the first App of the process subscribes to it.
+            if (Instance == null)
             {
-                DependencyService.Get<IBluetoothLE>().SendDataToDevice(e.Target, e.Data, e.DataKey, true);
-            };
+                Light.SendData += (object sender, SendDataEventArgs e) =>
+                {
+                    DependencyService.Get<IBluetoothLE>().SendDataToDevice(e.Target, e.Data, e.DataKey, true);
+                };
+            }
 
             // The in-memory list is built from stored items only on the first construction.
             if (database == null)

@@ -113,13 +113,15 @@ namespace Dallatia.Tests
         {
             var barn = Fixture("11", "Barn albt");
             var shed = Fixture("12", "Shed albt", "1234");
+            Stop(); // Android makes the activity, and so the App, again in the same process
+            Screen.Launch(typeof(Droid.MainActivity));
             OpenList(barn, shed);
             Do("tap Barn");
             When("prompt \"Input Password\"", "ok 12a");
             When(">> alert \"Invalid Password\"", "ok");
             When("prompt \"Input Password\"", "ok"); // empty means 0000
             When("Is your fixture found?", "cancel");
-            Assert.True(barn.Flashes > 0);
+            Assert.Equal(1, barn.Flashes);
             Until(() => !barn.Connected, "disconnect on the fixture's will-disconnect status");
 
             Do("tap Shed");

@@ -51,6 +51,7 @@ namespace Dallatia.Tests
         {
             typeof(App).GetField("database", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             App.MyLights = null;
+            App.Instance = null;
             typeof(Light).GetField("SendData", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Printed = new StringWriter();
             Screen.Launch(typeof(Droid.MainActivity), TextWriter.Synchronized(Printed));
