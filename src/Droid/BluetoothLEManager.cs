@@ -170,7 +170,7 @@ namespace Dallatia.Droid
 				   	}
 				    else
 				    {
-				   		filterByUUIDOnFound = true;
+				   		filterByUUIDOnFound = serviceUUID != null;
 				   		ret = mBluetoothAdapter.StartLeScan(this);
 				   	}
 					if (ret)
