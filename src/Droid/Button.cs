@@ -93,13 +93,14 @@ namespace Dallatia.Droid
                 return;
             }
             var normalBitmap = await imageLoader.LoadImageAsync(normalImage, Control.Context);
-            bg.AddState(BackgroundEffectButton.GetNormalState(), new BitmapDrawable(normalBitmap));
             var pressedImage = BgImageEffect.GetHighlightedImage(Element);
             if(pressedImage != null)
             {
                 var pressedBitmap = await imageLoader.LoadImageAsync(pressedImage, Control.Context);
                 bg.AddState(BackgroundEffectButton.GetPressedState(), new BitmapDrawable(pressedBitmap));
             }
+            // The first matching state wins and the empty normal state matches every state, so it goes last.
+            bg.AddState(BackgroundEffectButton.GetNormalState(), new BitmapDrawable(normalBitmap));
             try
             {
                 Control.SetBackground(bg);
