@@ -78,14 +78,18 @@ namespace Dallatia
                 {
                     var content = await response.Content.ReadAsByteArrayAsync();
 
-                    FileStream stream = new FileStream(path, FileMode.Create);
-                    await stream.WriteAsync(content, 0, content.Length);
-                    stream.Close();
+                    using (FileStream stream = new FileStream(path, FileMode.Create))
+                    {
+                        await stream.WriteAsync(content, 0, content.Length);
+                    }
                 }
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Download file failed with exception:" + ex.Message);
+                // A file that failed while being written is partial: it is removed, so the caller finds
+                // the image missing.
+                if (ex is IOException) File.Delete(path);
             }
         }
 
