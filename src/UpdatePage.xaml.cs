@@ -246,6 +246,7 @@ namespace Dallatia
         {
             ble.DeviceDataReceived -= OnDeviceDataReceived;
             ble.DeviceDisconnected -= OnDeviceDisconnected;
+            elapseTimer?.Change(System.Threading.Timeout.Infinite, 0);
         }
 
         public void OnDeviceDataReceived(object sender, BluetoothLEDeviceDataEventArgs e)
@@ -265,7 +266,7 @@ namespace Dallatia
                         // lost in sync
                         UpdateInProgress = false;
                         elapseTimer.Change(System.Threading.Timeout.Infinite, 0);
-                        DisplayAlert("Update", "Update failed, lost in sync!", "OK");
+                        Device.BeginInvokeOnMainThread(() => DisplayAlert("Update", "Update failed, lost in sync!", "OK"));
                     }
                 }
                 else
@@ -320,14 +321,17 @@ namespace Dallatia
                 }
                 if (stream != null)
                 {
-                    var length = (int)stream.Length;
-                    fileBuffer = new byte[length];
-                    result = await stream.ReadAsync(fileBuffer, 0, length);
-                    Console.WriteLine("image file {0} loaded with {1} bytes.", filePath, result);
+                    using (stream)
+                    {
+                        var length = (int)stream.Length;
+                        fileBuffer = new byte[length];
+                        result = await stream.ReadAsync(fileBuffer, 0, length);
+                        Console.WriteLine("image file {0} loaded with {1} bytes.", filePath, result);
 
-                    if (fileImageInfo == null) fileImageInfo = new OADImageInfo();
-                    fileImageInfo.Update(fileBuffer, OADWordSize);
-                    stream.Close();
+                        if (fileImageInfo == null) fileImageInfo = new OADImageInfo();
+                        // The header follows the first word; an image too short for it is refused by its size.
+                        if (result >= OADWordSize + OADImageInfo.BufferLength) fileImageInfo.Update(fileBuffer, OADWordSize);
+                    }
                 }
                 else
                 {

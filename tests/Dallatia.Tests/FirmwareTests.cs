@@ -119,6 +119,7 @@ namespace Dallatia.Tests
             {
                 (null, "\"Update\": Firmware image is not downloaded!"),
                 (Image(16, 0x05, 64), "\"Update\": Wrong firmware image(word size)!"),
+                (new byte[5], "\"Update\": Wrong firmware image(word size)!"), // too short for a header
                 (Image(4, 0x05, 65), "\"Update\": Wrong firmware image(block size)!"),
                 (Image(0, 0x03, 64), "\"Warning\": Downloaded firmware image is same as current image"),
             };
