@@ -47,7 +47,7 @@ namespace Dallatia
 
 
 		public static readonly BindableProperty TrackingProperty = BindableProperty.Create(
-			propertyName: "Trakcing",
+			propertyName: "Tracking",
 			returnType: typeof(bool),
 			declaringType: typeof(MySlider),
 			defaultValue: false,
