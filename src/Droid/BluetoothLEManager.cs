@@ -130,7 +130,8 @@ namespace Dallatia.Droid
 				}
                 devices.Add(device.Address, device);
 				BluetoothLEDevice bleDev = new BluetoothLEDevice();
-				devicesInfo.Add(device, bleDev);
+				// OnCharacteristicWrite walks devicesInfo on the GATT callback thread.
+				lock (devicesInfo) devicesInfo.Add(device, bleDev);
             }
 			// Fires for devices kept from earlier scans too, but not for ones the UUID filter
 			// rejected.
@@ -535,11 +536,14 @@ namespace Dallatia.Droid
 			System.Console.WriteLine("bluetooth write characteristic result: " + status.ToString());
 			// A finished write, whatever its status, releases the next queued write for the device
 			// that owns this gatt.
-			foreach (BluetoothLEDevice bleDev in devicesInfo.Values)
+			lock (devicesInfo)
 			{
-				if(bleDev.gatt == gatt){
-					bleDev.WriteNextDataFromQueue();
-					break;
+				foreach (BluetoothLEDevice bleDev in devicesInfo.Values)
+				{
+					if(bleDev.gatt == gatt){
+						bleDev.WriteNextDataFromQueue();
+						break;
+					}
 				}
 			}
 		}
