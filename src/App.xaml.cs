@@ -195,7 +195,7 @@ namespace Dallatia
                 }
             }
             
-			public async System.Threading.Tasks.Task DonwloadFirmware(FirmwareVersion version, System.Threading.CancellationToken cancellationToken)
+			public async System.Threading.Tasks.Task DownloadFirmware(FirmwareVersion version, System.Threading.CancellationToken cancellationToken)
 			{
                 if (firmwareService == null)
                 {

@@ -147,7 +147,7 @@ namespace Dallatia
                     progressDlg.Title = "Downloading";
                     progressDlg.Show();
                     downloadCancellation = new CancellationTokenSource();
-                    await app.DonwloadFirmware(latestVersion, downloadCancellation.Token);
+                    await app.DownloadFirmware(latestVersion, downloadCancellation.Token);
                     if (progressDlg.IsShowing) progressDlg.Hide();
                 }
                 var bytesLoaded = await loadImage(filePath);
