@@ -25,7 +25,7 @@ namespace Dallatia
         /// </summary>
         public void Done()
         {
-            timer.Change(-1, 0);
+            timer.Change(Timeout.Infinite, 0);
         }
     }
 }

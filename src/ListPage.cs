@@ -141,10 +141,10 @@ namespace Dallatia
             ble.DeviceDataReceived -= OnDeviceDataReceived;
             ble.DeviceDisconnected -= OnDeviceDisconnected;
 
-            // Change(-1, 0) disarms the timer so the scan cycle does not restart while the page is
-            // hidden.
+            // Change(Timeout.Infinite, 0) disarms the timer so the scan cycle does not restart
+            // while the page is hidden.
             if (searchDeviceTimer != null)
-                searchDeviceTimer.Change(-1, 0);
+                searchDeviceTimer.Change(Timeout.Infinite, 0);
 
             ble.StopSearching();
 		}
@@ -321,7 +321,7 @@ namespace Dallatia
                 curState = FunctionState.Refreshing;
                 ble.StopSearching();
                 if (searchDeviceTimer != null)
-                    searchDeviceTimer.Change(-1, 0);
+                    searchDeviceTimer.Change(Timeout.Infinite, 0);
                 // If scanning cannot start the state returns to Idle, so no progress dialog is
                 // shown.
                 if (!ble.SearchForDevices())
@@ -470,7 +470,7 @@ namespace Dallatia
             {
                 curState = FunctionState.Idle;
                 if(connectDeviceTimer != null)
-                    connectDeviceTimer.Change(-1, 0);
+                    connectDeviceTimer.Change(Timeout.Infinite, 0);
 
                 // With no stored password the user is asked for one before any check; otherwise
                 // the stored one is checked at once.
@@ -523,7 +523,7 @@ namespace Dallatia
                 }
                 else if (curState == FunctionState.CheckingPassword)
                 {
-					checkPasswordTimer.Change(-1, 0);
+					checkPasswordTimer.Change(Timeout.Infinite, 0);
                     curState = FunctionState.Idle;
                     Busy = false;
 
