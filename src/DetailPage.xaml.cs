@@ -154,7 +154,7 @@ namespace Dallatia
 		private async Task GetLightInfo(){
 			if(mLight.FirmwareVersion == null) {
 				// read firmware version
-				ble.ReadDeviceData(mLight.DeviceKey, "0000180a-0000-1000-8000-00805f9b34fb", "00002a28-0000-1000-8000-00805f9b34fb");
+				ble.ReadDeviceData(mLight.DeviceKey, BluetoothLESimpleDevice.strDeviceInfoServiceUUID, BluetoothLESimpleDevice.strSoftwareRevisionCharacteristicUUID);
 				await Task.Delay(300);
 			}
 
@@ -457,7 +457,7 @@ namespace Dallatia
 			// "0000" marks a fixture with no password set: the menu then offers Set Password only,
 			// otherwise Reset and Remove. Removing writes "0000" back, which returns the fixture
 			// to this state.
-			bool firstChangePassword = mLight.Password.Equals("0000");
+			bool firstChangePassword = mLight.Password.Equals(Light.DefaultPassword);
 			// Array length must match the items filled below: optional update entry, rename, then
 			// one or two password entries. Example: update available and password set gives 1 + 2
 			// + 1 = 4 items.
@@ -497,7 +497,7 @@ namespace Dallatia
 					changePassword();
 					break;
 				case SETTINGS_REMOVE_PASSWORD:  // Remove Light Fixture Password
-					changePassword("0000");
+					changePassword(Light.DefaultPassword);
 					break;
 			}
 		}

@@ -350,7 +350,7 @@ namespace Dallatia
         void SendMessage() {
 			byte[] sendingBytes = sendMsg.GetBytes();
 			App.Log("will send data: " + sendingBytes.Length + " bytes");
-			byte[] buf = new byte[16];
+			byte[] buf = new byte[EncryptBytesLength];
 			Array.Copy(sendingBytes, buf, sendingBytes.Length);
 			byte[] dbuf = aes.EncryptData(buf);
 
@@ -361,7 +361,7 @@ namespace Dallatia
         }
 
         public void OnReceiveData(byte[] data) {
-			if (data.Length == 16)
+			if (data.Length == EncryptBytesLength)
 			{
 				var rbuf = aes.DecryptData(data);
 				if (rbuf != null)
@@ -421,7 +421,7 @@ namespace Dallatia
 
 		public void OnReceiveName(byte[] data)
 		{
-			if (data.Length == 20)
+			if (data.Length == NameMessageLength)
 			{
 				var dataToDecrypt = new byte[EncryptBytesLength];
 				Array.Copy(data, dataToDecrypt, EncryptBytesLength);

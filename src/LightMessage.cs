@@ -132,7 +132,7 @@ namespace Dallatia
                 return;
             }
 
-            int[] digits = new int[4];
+            int[] digits = new int[MSG_PASSWORD_DIGITS];
 
             for (int i = 0; i < MSG_PASSWORD_DIGITS; i++)
             {

@@ -259,7 +259,7 @@ namespace Dallatia
                     // An empty entry counts as "0000", the placeholder shown in the prompt.
                     if (String.IsNullOrEmpty(p))
                     {
-                        p = "0000";
+                        p = Light.DefaultPassword;
                     }
                     if (LightMessage.isValidPassword(p))
                     {

@@ -272,7 +272,7 @@ namespace Dallatia
                 else
                 {
                     ConfirmedBlocks = newConfirmedBlocks;
-                    if (newConfirmedBlocks % 4 == 0)
+                    if (newConfirmedBlocks % batchBlockCount == 0)
                     {
                         SendBlocks(newConfirmedBlocks);
                     }

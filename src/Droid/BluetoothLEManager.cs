@@ -500,7 +500,7 @@ namespace Dallatia.Droid
 				// standard Software Revision String characteristic.
 				if (!characteristic.Uuid.Equals(recvUUID))
 				{
-					if (characteristic.Uuid.Equals(UUID.FromString("00002a28-0000-1000-8000-00805f9b34fb")))
+					if (characteristic.Uuid.Equals(UUID.FromString(BluetoothLESimpleDevice.strSoftwareRevisionCharacteristicUUID)))
 					{
 						dataKey = "SoftwareRevision";
 					}
