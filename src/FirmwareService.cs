@@ -56,8 +56,7 @@ namespace Dallatia
                     var content = await response.Content.ReadAsStringAsync();
                     Console.WriteLine("response: " + content);
 
-                    FirmwareVersion deserializedFW = JsonConvert.DeserializeObject<FirmwareVersion>(content);
-                    return deserializedFW;
+                    return JsonConvert.DeserializeObject<FirmwareVersion>(content);
                 }
             }
             catch (Exception ex)

@@ -51,8 +51,8 @@ namespace Dallatia
 		private static CoolTools.AESUtility aes = new CoolTools.AESUtility(encryptKeyBytes, encryptIVBytes);
 
 
-		private const byte MSG_CMD_PASSWORD = (byte)0xA0;
-		private const byte MSG_CMD_DISCONNECT = (byte)0xA9;
+		private const byte MSG_CMD_PASSWORD = 0xA0;
+		private const byte MSG_CMD_DISCONNECT = 0xA9;
 
 		private string _password = null;
 		private LightMode _mode = LightMode.AUTO;
@@ -139,7 +139,7 @@ namespace Dallatia
 			{
 				if (value != _mode)
 				{
-					_mode = (value);
+					_mode = value;
 					notifyPropertyChanged("IsOn");
 					notifyPropertyChanged("IsOff");
 					notifyPropertyChanged("IsAuto");
@@ -251,7 +251,7 @@ namespace Dallatia
 		{
 			get
 			{
-				return (float)(Math.Log(Duration * 99 + 1, 100));
+				return (float)Math.Log(Duration * 99 + 1, 100);
 			}
 			set
 			{
@@ -286,22 +286,22 @@ namespace Dallatia
 		}
 
 		public void CheckPassword(bool flashLight = false) {
-			sendMsg.Cmd = (MSG_CMD_PASSWORD);
+			sendMsg.Cmd = MSG_CMD_PASSWORD;
 			sendMsg.setDataCheckPassword(Password, flashLight);
 			SendMessage();
 		}
 
 		public void SendHello() {
-			sendMsg.Cmd = (MSG_CMD_PASSWORD);
+			sendMsg.Cmd = MSG_CMD_PASSWORD;
 			sendMsg.setPassword("XXXX");
 			SendMessage();
 		}
 
 		public void ChangePassword(string newPassword) {
-			sendMsg.Cmd = (MSG_CMD_PASSWORD);
+			sendMsg.Cmd = MSG_CMD_PASSWORD;
 			sendMsg.setDataChangePassword(newPassword);
 			SendMessage();
-			Password = (newPassword);
+			Password = newPassword;
 		}
 
 		public const int NameMaxLength = 16;
@@ -335,16 +335,16 @@ namespace Dallatia
 		}
 
 		public void WriteInfo() {
-            sendMsg.Cmd = ((byte)mode);
+            sendMsg.Cmd = (byte)mode;
             writeParametersToSendMsg();
             SendMessage();
 		}
 
         void writeParametersToSendMsg() {
 			sendMsg.Lux = (byte)valueInRange(LIGHT_LUX_MIN, LIGHT_LUX_MAX, Lux);
-			sendMsg.Duration = (byte)(DurationValue);
+			sendMsg.Duration = (byte)DurationValue;
 			var sensitivity = new int[] { LIGHT_SENSITIVITY_LOW, LIGHT_SENSITIVITY_MID, LIGHT_SENSITIVITY_HIGH };
-			sendMsg.Sensitivity = (byte)(sensitivity[Sensitivity]);
+			sendMsg.Sensitivity = (byte)sensitivity[Sensitivity];
         }
 
         void SendMessage() {
@@ -455,7 +455,7 @@ namespace Dallatia
 			{
 				return 0;
 			}
-			return (float)((float)(value - minValue) / (maxValue - minValue));
+			return (float)(value - minValue) / (maxValue - minValue);
 		}
 
 		void notifyPropertyChanged([CallerMemberName]string propertyName = null)

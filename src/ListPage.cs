@@ -125,8 +125,7 @@ namespace Dallatia
             // page.
             if (justCreated)
             {
-                App app = Application.Current as App;
-                app.CheckFirmwareUpdate();
+                (Application.Current as App).CheckFirmwareUpdate();
                 justCreated = false;
             }
 

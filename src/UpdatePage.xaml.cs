@@ -28,7 +28,7 @@ namespace Dallatia
             get
             {
                 if (TotalBlocks == 0) return 0;
-                return (double)SentBlocks / (double)TotalBlocks; 
+                return (double)SentBlocks / TotalBlocks; 
             }
         }
         public bool UpdateValid { 

@@ -70,7 +70,7 @@ namespace Dallatia.Droid
 			int i = 0;
 
 			while(scanRecord.Length > i){
-				int length = ((int)scanRecord[i]);
+				int length = scanRecord[i];
 				// A zero length marks the padding at the end of the payload; a length running past
 				// the buffer stops parsing instead of copying out of range.
 				if (length <= 0 || length >= scanRecord.Length - i)
@@ -78,7 +78,7 @@ namespace Dallatia.Droid
 					break;
 				}
 
-				int key = ((int)scanRecord[i + 1]);
+				int key = scanRecord[i + 1];
 				byte[] value = new byte[length - 1];
 				Array.Copy(scanRecord, i + 2, value, 0, length - 1);
 
