@@ -31,15 +31,15 @@ namespace Dallatia
                 config.Placeholder = "4 digits";
                 config.OkText = "OK";
                 config.CancelText = mCancelText;
-                var result1 = await Acr.UserDialogs.UserDialogs.Instance.PromptAsync(config);
-                if (result1.Ok) {
-                    if (LightMessage.isValidPassword(result1.Text))
+                var result = await Acr.UserDialogs.UserDialogs.Instance.PromptAsync(config);
+                if (result.Ok) {
+                    if (LightMessage.isValidPassword(result.Text))
                     {
                         if (newPassword == null)
                         {
-                            ChangePassword(result1.Text);
+                            ChangePassword(result.Text);
                         }
-                        else if (result1.Text.Equals(newPassword))
+                        else if (result.Text.Equals(newPassword))
                         {
                             if (Set != null)
                             {

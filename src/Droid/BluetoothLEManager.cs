@@ -557,8 +557,8 @@ namespace Dallatia.Droid
 			BluetoothDevice device = devices[deviceKey];
 			BluetoothLEDevice bleDev = devicesInfo[device];
 			var service = bleDev.gatt.GetService(UUID.FromString(strServiceUUID));
-			BluetoothGattCharacteristic characteris = service.GetCharacteristic(UUID.FromString(strCharacteristicUUID));
-			bleDev.gatt.ReadCharacteristic(characteris);
+			BluetoothGattCharacteristic characteristic = service.GetCharacteristic(UUID.FromString(strCharacteristicUUID));
+			bleDev.gatt.ReadCharacteristic(characteristic);
 		}
 	}
 }

@@ -143,10 +143,10 @@ namespace Dallatia.Droid
 
                 Button xfbutton = (Button)Element;
 
-                double probablyW = xfbutton.WidthRequest;
-                double probablyH = xfbutton.HeightRequest;
+                double requestedWidth = xfbutton.WidthRequest;
+                double requestedHeight = xfbutton.HeightRequest;
 
-                if(probablyW <= 0 || probablyH <= 0)
+                if(requestedWidth <= 0 || requestedHeight <= 0)
                 {
                     //skip set due to cannot determin width and heigt of view
                     return;
@@ -157,8 +157,8 @@ namespace Dallatia.Droid
                 // Requests are in device-independent units and drawables in pixels, so the request
                 // is scaled by density. Example: width 100 at density 2 with a 60 px drawable
                 // gives 70 px left and right.
-                double left = ((Button)Element).WidthRequest * density - w;
-                double top = ((Button)Element).HeightRequest * density - h;
+                double left = requestedWidth * density - w;
+                double top = requestedHeight * density - h;
 
                 left /= 2.0;
                 top /= 2.0;
