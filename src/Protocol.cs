@@ -44,33 +44,4 @@ namespace Dallatia
 		/// 固件映像B
 		B = 0x01
 	}
-
-    /// <summary>
-    /// Platform-neutral BLE access; devices are addressed by the deviceKey string reported in
-    /// DeviceFound.
-    /// </summary>
-    public interface IBluetoothLE
-    {
-        event EventHandler SearchingStarted;
-        event EventHandler<BluetoothLEScanEventArgs> DeviceFound;
-        event EventHandler<BluetoothLEDeviceEventArgs> DeviceReady;
-        event EventHandler<BluetoothLEDeviceEventArgs> DeviceDisconnected;
-        event EventHandler<BluetoothLEDeviceDataEventArgs> DeviceDataReceived;
-
-		BluetoothLESimpleDevice DeviceClass { get; set; }
-		bool IsSearching { get; }
-        bool SearchForDevices();
-        void StopSearching();
-		bool IsDeviceFound(string deviceKey);
-        bool IsDeviceConnected(string deviceKey);
-        bool ConnectDevice(string deviceKey);
-        void DisconnectDevice(string deviceKey);
-        /// <summary>
-        /// Queues data for the characteristic named by dataKey, or for the default send
-        /// characteristic when dataKey is null.
-        /// </summary>
-        bool SendDataToDevice(string deviceKey, byte[] data, string dataKey, bool withResponse = true);
-		void ReadDeviceData(string deviceKey, string serviceUUID, string characteristicUUID);
-        bool StartReceiveData(string deviceKey, string dataKey);
-    }
 }
