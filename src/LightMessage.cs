@@ -172,7 +172,7 @@ namespace Dallatia
         public void setDataCheckPassword(string password, bool flashLight = false)
         {
             // flash light			
-            bytes[MSG_OFFSET_DATA + 0] = (Byte)((flashLight) ? 0xe7 : 0);
+            bytes[MSG_OFFSET_DATA + 0] = (Byte)(flashLight ? 0xe7 : 0);
             fillPassword(password, bytes, MSG_OFFSET_DATA + 1);
         }
 
